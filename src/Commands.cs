@@ -81,10 +81,10 @@ namespace RhinoSmartMenu
             Directory.CreateDirectory(SmartMenuStorage.RootFolder);
 
             // ToDictionary throws if two commands share a toolbar item id; commands without an id
-            // are not stored.
+            // or without a group are not stored.
             Dictionary<Guid, StoredGroup> stored = layout.Menus
                 .SelectMany(page => page.Commands)
-                .Where(command => command.NativeToolbarItemId != null)
+                .Where(command => command.NativeToolbarItemId != null && command.GroupName != null && command.GroupColor != null)
                 .ToDictionary(
                     command => command.NativeToolbarItemId!.Value,
                     command => new StoredGroup(command.GroupName, command.GroupColor!.Value.ToArgb()));

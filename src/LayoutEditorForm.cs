@@ -157,8 +157,8 @@ internal sealed class LayoutEditorForm : Form
     {
         if (_commands.SelectedItem is not CommandListItem item) return;
         // Favourites store a copy without group data, so a group never carries over into the
-        // favourites list.
-        _layout.Favourites.Add(item.Command with { GroupName = null, GroupColor = null });
+        // favourites list, and without the tile's toolbar item id, so the copy gets its own.
+        _layout.Favourites.Add(item.Command with { GroupName = null, GroupColor = null, NativeToolbarItemId = null });
     }
 
     private void GroupSelected()

@@ -2,8 +2,8 @@ using System;
 
 namespace RhinoSmartMenu;
 
-internal sealed record LicenseStatus(LicenseStatusKind Kind, string Message, DateTimeOffset? ExpiresUtc,
-    int? DaysRemaining)
+internal sealed record LicenseStatus(LicenseStatusKind Kind, string Message, DateTimeOffset? ExpiresUtc = null,
+    int? DaysRemaining = null)
 {
     /// <summary>
     /// Only an active trial or an activated license permits use; every other kind blocks it.

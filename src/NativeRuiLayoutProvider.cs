@@ -113,7 +113,7 @@ internal static class NativeRuiLayoutProvider
             throw new InvalidDataException("RUI macro collection is missing.");
         var collections = layout.Menus.Select(page => (page.Name, page.NativeToolbarId, page.Commands))
             .Append(("FAVOURITES", null as Guid?, layout.Favourites)).ToArray();
-        var validNames = collections.Select(collection => Prefix + collection.Name)
+        var validNames = collections.Select(collection => Prefix + collection.Item1)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Prefixed toolbars that no longer match a page or favourites are deleted before matching.
         // Renamed pages therefore lose their old toolbar unless the id still matches.

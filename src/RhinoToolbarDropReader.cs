@@ -181,7 +181,7 @@ internal static class RhinoToolbarDropReader
             // Also accept commands used as prefixes of longer descriptions.
             // This intentionally scans command-shaped tokens rather than the
             // visual caption, since a drag may originate from an icon button.
-            var prefixed = Regex.Matches(candidate, @"[A-Za-z][A-Za-z0-9]*")
+            var prefixed = Regex.Matches(candidate, @"[A-Za-z][A-Za-z0-9]*").Cast<Match>()
                 .Select(match => match.Value)
                 .FirstOrDefault(Rhino.Commands.Command.IsCommand);
             if (prefixed is not null)
@@ -416,7 +416,7 @@ internal static class RhinoToolbarDropReader
     {
         // Split compound icon names into identifier tokens instead of normalizing
         // to a single lower-case token ("ArrayCrv" -> ["Array", "Curve"]).
-        return Regex.Matches(value, @"[A-Z]+(?=[A-Z][a-z]|\d|\b)|[A-Z]?[a-z]+|\d+")
+        return Regex.Matches(value, @"[A-Z]+(?=[A-Z][a-z]|\d|\b)|[A-Z]?[a-z]+|\d+").Cast<Match>()
             .Select(match => match.Value)
             .Where(token => token.Length > 0)
             .Select(token => RhinoTokenAliases.TryGetValue(token, out string? alias) ? alias : token)

@@ -1572,6 +1572,7 @@ internal sealed class SmartMenuForm : Form
         context.Items.Add("Rename menu…").Tag = "rename";
         var deleteItem = context.Items.Add("Delete menu…");
         deleteItem.Tag = "delete"; deleteItem.Enabled = _layout.Menus.Count > 1;
+        context.Items.Add("Edit layout…").Tag = "layout";
         string? action = null;
         context.ItemClicked += (_, event_) => action = event_.ClickedItem?.Tag as string;
         _suppressDeactivate = true;
@@ -1589,6 +1590,11 @@ internal sealed class SmartMenuForm : Form
                     var page = _layout.Menus[_menuIndex];
                     var detail = page.Commands.Count > 0 ? $"Delete the populated menu '{page.Name}' and all of its tiles?" : $"Delete menu '{page.Name}'?";
                     if (MessageBox.Show(this, detail, "Delete menu", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes) RemoveMenuInline();
+                    break;
+                case "layout":
+                    // The editor changes the layout in place and may remove menus.
+                    using (var editor = new LayoutEditorForm(_layout, _menuIndex)) { _modalDialogOpen = true; editor.ShowDialog(this); _modalDialogOpen = false; }
+                    _menuIndex = Math.Clamp(_menuIndex, 0, _layout.Menus.Count - 1); PersistNativeLayout(); RebuildEntireLayout();
                     break;
             }
             if (!IsDisposed) { _suppressDeactivate = _editMode; Activate(); }
