@@ -1,5 +1,4 @@
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 
 namespace RhinoSmartMenu;
@@ -19,7 +18,7 @@ internal class SmartMenuPopup : Form
         StartPosition = FormStartPosition.Manual; DoubleBuffered = true;
         var measured = TextRenderer.MeasureText(text, font);
         ClientSize = new Size(measured.Width + 16, measured.Height + 8);
-        using var path = Rounded(new Rectangle(Point.Empty, ClientSize), cornerRadius);
+        using var path = ClippedCommandButton.RoundedRectangle(new Rectangle(Point.Empty, ClientSize), cornerRadius);
         Region = new Region(path);
     }
 
@@ -39,19 +38,6 @@ internal class SmartMenuPopup : Form
         Location = new Point(Math.Clamp(location.X, area.Left, Math.Max(area.Left, area.Right - Width)),
             Math.Clamp(location.Y, area.Top, Math.Max(area.Top, area.Bottom - Height)));
         Show();
-    }
-
-    private static GraphicsPath Rounded(Rectangle bounds, int radius)
-    {
-        var path = new GraphicsPath();
-        var diameter = Math.Min(Math.Min(bounds.Width, bounds.Height), radius * 2);
-        if (diameter <= 0) { path.AddRectangle(bounds); return path; }
-        path.AddArc(bounds.Left, bounds.Top, diameter, diameter, 180, 90);
-        path.AddArc(bounds.Right - diameter, bounds.Top, diameter, diameter, 270, 90);
-        path.AddArc(bounds.Right - diameter, bounds.Bottom - diameter, diameter, diameter, 0, 90);
-        path.AddArc(bounds.Left, bounds.Bottom - diameter, diameter, diameter, 90, 90);
-        path.CloseFigure();
-        return path;
     }
 }
 

@@ -28,12 +28,20 @@ internal sealed class TestHost : IDisposable
     public RhinoSmartMenuPlugIn PlugIn { get; }
     public List<string> History { get; } = new();
 
-    /// <summary>Runs an action that shows a modal dialog of type T, closes the dialog, and returns it.</summary>
-    public static T? CloseDialog<T>(Action open) where T : Form
+    /// <summary>
+    /// Runs an action that shows a modal dialog of type T, answers it (by default it is closed), and
+    /// returns the dialog.
+    /// </summary>
+    public static T? CloseDialog<T>(Action open, Action<T>? answer = null) where T : Form
     {
         T? seen = null;
         using var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) => { if (Application.OpenForms.OfType<T>().FirstOrDefault() is { } form) { seen = form; form.Close(); } };
+        timer.Tick += (_, _) =>
+        {
+            if (seen is not null || Application.OpenForms.OfType<T>().FirstOrDefault(form => form.Visible && form.Modal) is not { } dialog) return;
+            seen = dialog;
+            if (answer is null) dialog.Close(); else answer(dialog);
+        };
         timer.Start();
         open();
         timer.Stop();
