@@ -59,13 +59,15 @@ internal sealed class CommandOptionsHud : Form
         if (BackColor == CanvasKey) TransparencyKey = CanvasKey;
         if (background) Opacity = settings.HudBackgroundOpacityPercent / 100d;
         var list = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(4), BackColor = BackColor };
+        // Every option gets the width of the widest, so the column reads as one list.
+        var width = Math.Max(96, options.Max(option => TextRenderer.MeasureText(option.DisplayText, Font).Width) + 24);
         foreach (var option in options)
         {
             var size = TextRenderer.MeasureText(option.DisplayText, Font);
             var button = new ClippedCommandButton
             {
                 Text = option.DisplayText, ShowIcon = false, ShowLabel = true, FlatStyle = FlatStyle.Flat, TabStop = false,
-                Size = new Size(Math.Max(96, size.Width + 24), size.Height + 12), Margin = new Padding(2),
+                Size = new Size(width, size.Height + 12), Margin = new Padding(2),
                 ForeColor = settings.HudTextColor, BackColor = perOption ? settings.HudBackgroundColor : BackColor,
                 CornerRadius = settings.CornerRadius, HoverHighlightEnabled = true, HoverHighlightColor = settings.ActiveMenuColor,
                 FlatAppearance = { BorderSize = 0 }
