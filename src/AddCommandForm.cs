@@ -50,12 +50,13 @@ internal sealed class AddCommandForm : Form
         Font = new Font("Segoe UI", 9f); AutoScaleMode = AutoScaleMode.Dpi; StartPosition = FormStartPosition.CenterParent;
         ShowInTaskbar = false; MinimizeBox = false; MaximizeBox = false;
         var iconSize = RhinoToolbarMetrics.ImageSize;
-        _catalogue = NativeRhinoCommandCatalog.Load().Select(entry => new SmartCommand(entry.Label, entry.Script,
+        var entries = NativeRhinoCommandCatalog.Load();
+        _catalogue = entries.Select(entry => new SmartCommand(entry.Label, entry.Script,
             entry.IconResource ?? NativeRhinoCommandCatalog.ResolveToolbarPreviewIcon(entry.NativeToolbarItemId)
                 ?? NativeRhinoCommandCatalog.ResolveRenderedIcon(entry.NativeMacroId)
                 ?? RhinoToolbarDropReader.ResolveRhinoIcon(entry.CommandName) ?? string.Empty,
             Tooltip: entry.Tooltip)).ToList();
-        var catalogued = NativeRhinoCommandCatalog.Load().Select(entry => entry.CommandName).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var catalogued = entries.Select(entry => entry.CommandName).ToHashSet(StringComparer.OrdinalIgnoreCase);
         _catalogue.AddRange(RhinoToolbarDropReader.DiscoverIconBackedCommands().Where(command => !catalogued.Contains(command.CommandName))
             .Select(command => new SmartCommand(command.CommandName, "_" + command.CommandName, command.IconResource, Tooltip: command.CommandName)));
         _commands.SmallImageList = new ImageList { ImageSize = new Size(iconSize, iconSize), ColorDepth = ColorDepth.Depth32Bit };
