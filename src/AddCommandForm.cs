@@ -126,7 +126,7 @@ internal sealed class AddCommandForm : Form
             Close((SmartCommand)_commands.SelectedItems[0].Tag);
         else if (_tabs.SelectedIndex == 1 && _macros.SelectedItem is RuiMacro macro)
         {
-            var commandName = macro.Script.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()?.TrimStart('!', '-', '_', '\'') ?? macro.Name;
+            var commandName = macro.Script.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Select(token => token.TrimStart('!', '-', '_', '\'')).FirstOrDefault(token => token.Length > 0) ?? macro.Name;
             Close(new SmartCommand(macro.DisplayText, macro.Script, RhinoToolbarDropReader.ResolveRhinoIcon(commandName) ?? string.Empty, Tooltip: macro.Tooltip));
         }
     }

@@ -46,5 +46,15 @@ public class CommandTests
         Assert.Contains("Point", listed);
         form.Drop(new DataObject(DataFormats.UnicodeText, "_Line"));
         Assert.Equal(("Line", "_Line", "Rhino.UI.Resources.svg.Line.svg"), (form.Selection!.Label, form.Selection.Macro, form.Selection.IconResource));
+
+        using var ruiForm = new AddCommandForm("CREATE");
+        ruiForm.Show();
+        ruiForm.Controls.OfType<TabControl>().Single().SelectedIndex = 1;
+        var ruiFiles = TestHost.Find<ComboBox>(ruiForm, "RuiFiles");
+        ruiFiles.SelectedItem = ruiFiles.Items.Cast<string>().Single(path => Path.GetFileName(path) == "default.rui");
+        var macros = TestHost.Find<ListBox>(ruiForm, "Macros");
+        macros.SelectedItem = macros.Items.Cast<RuiMacro>().Single(macro => macro.Script == "! _Circle _Vertical");
+        ruiForm.AcceptButton.PerformClick();
+        Assert.Equal(("Circle vertical", "Rhino.UI.Resources.svg.Circle.svg"), (ruiForm.Selection!.Label, ruiForm.Selection.IconResource));
     }
 }
