@@ -738,7 +738,7 @@ internal sealed class SmartMenuForm : Form
         }
     }
 
-    private sealed class RoundedEditRow : FlowLayoutPanel
+    internal sealed class RoundedEditRow : FlowLayoutPanel
     {
         public Color FillColor { get; init; }
         public int Radius { get; init; } = 9;
@@ -758,7 +758,7 @@ internal sealed class SmartMenuForm : Form
             event_.Graphics.FillPath(brush, path);
         }
 
-        private static GraphicsPath RoundedRectangle(Rectangle bounds, int radius)
+        internal static GraphicsPath RoundedRectangle(Rectangle bounds, int radius)
         {
             var path = new GraphicsPath();
             // The diameter is capped by the smaller side, so short strips get fully rounded ends.

@@ -18,7 +18,7 @@ internal class SmartMenuPopup : Form
         StartPosition = FormStartPosition.Manual; DoubleBuffered = true;
         var measured = TextRenderer.MeasureText(text, font);
         ClientSize = new Size(measured.Width + 16, measured.Height + 8);
-        using var path = ClippedCommandButton.RoundedRectangle(new Rectangle(Point.Empty, ClientSize), cornerRadius);
+        using var path = SmartMenuForm.RoundedEditRow.RoundedRectangle(new Rectangle(Point.Empty, ClientSize), cornerRadius);
         Region = new Region(path);
     }
 
