@@ -126,13 +126,15 @@ internal static class NativeRuiLayoutProvider
             .Remove();
 
         var orderedToolbars = new List<XElement>(collections.Length);
+        var knownIds = collections.Select(collection => collection.Item2).OfType<Guid>().ToHashSet();
         foreach (var collection in collections)
         {
             // The stored toolbar id wins. The name match also lets toolbars without a known id be
-            // reused.
-            var toolbar = document.Descendants().FirstOrDefault(element =>
-                Is("tool_bar")(element) && ((collection.Item2.HasValue && GuidValue(element, "guid") == collection.Item2.Value) ||
-                Localized(element, "text", "locale_1033", "").Equals(Prefix + collection.Item1, StringComparison.OrdinalIgnoreCase)));
+            // reused, so a toolbar of another page is never taken by its old name.
+            var toolbars = document.Descendants().Where(Is("tool_bar")).ToArray();
+            var toolbar = toolbars.FirstOrDefault(element => collection.Item2.HasValue && GuidValue(element, "guid") == collection.Item2.Value) ??
+                toolbars.FirstOrDefault(element => !knownIds.Contains(GuidValue(element, "guid")) &&
+                Localized(element, "text", "locale_1033", "").Equals(Prefix + collection.Item1, StringComparison.OrdinalIgnoreCase));
             if (toolbar is null)
             {
                 var parent = document.Descendants().FirstOrDefault(Is("tool_bars"));
@@ -142,6 +144,8 @@ internal static class NativeRuiLayoutProvider
                     LocalizedElement("text", Prefix + collection.Item1));
                 parent.Add(toolbar);
             }
+            // A reused toolbar takes the page's current name, which differs after names are swapped.
+            SetLocalized(toolbar, "text", Prefix + collection.Item1);
             orderedToolbars.Add(toolbar);
             // Items are rebuilt from the layout on every save. The toolbar element and its guid
             // are kept.

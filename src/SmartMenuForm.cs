@@ -121,6 +121,9 @@ internal sealed class SmartMenuForm : Form
         Opacity = 1.0;
         Font = new Font("Segoe UI", 9f);
         DoubleBuffered = true;
+        // The viewport outlives every rebuild, so its handlers are added once, here.
+        _menuViewport.MouseWheel += (_, event_) => QueueMenuChange(event_.Delta > 0 ? -1 : 1);
+        _menuViewport.Resize += (_, _) => { if (!_animating && _activeGrid is not null) { _activeGrid.Location = Point.Empty; _activeGrid.Size = _menuViewport.ClientSize; } };
         Controls.Add(BuildLayout());
         Location = ClampToWorkingArea(new Point(cursorScreenPoint.X - ClientSize.Width / 2, cursorScreenPoint.Y - ClientSize.Height / 2), ClientSize);
         _animationTimer.Tick += (_, _) => AnimateMenuStep();
@@ -359,13 +362,11 @@ internal sealed class SmartMenuForm : Form
             body.Controls.Add(left, 0, pair); body.Controls.Add(right, 7, pair);
         }
         _menuViewport.Dock = DockStyle.Fill; _menuViewport.BackColor = Canvas; _menuViewport.Margin = Padding.Empty; _menuViewport.AutoScroll = false;
-        _menuViewport.MouseWheel += (_, event_) => QueueMenuChange(event_.Delta > 0 ? -1 : 1);
         _activeGrid = BuildMenuGrid(_layout.Menus[_menuIndex]);
         _activeGrid.Location = Point.Empty;
         _activeGrid.Size = _menuViewport.ClientSize;
         _activeGrid.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
         _menuViewport.Controls.Add(_activeGrid);
-        _menuViewport.Resize += (_, _) => { if (!_animating && _activeGrid is not null) { _activeGrid.Location = Point.Empty; _activeGrid.Size = _menuViewport.ClientSize; } };
         body.Controls.Add(_menuViewport, 1, 0);
         body.SetColumnSpan(_menuViewport, GridColumns);
         body.SetRowSpan(_menuViewport, GridRows);
@@ -676,7 +677,9 @@ internal sealed class SmartMenuForm : Form
         button.ShowIcon = true;
         button.ShowLabel = false;
         button.AccessibleName = tooltip;
-        new ToolTip().SetToolTip(button, tooltip);
+        var toolTip = new ToolTip();
+        toolTip.SetToolTip(button, tooltip);
+        button.Disposed += (_, _) => toolTip.Dispose();
         return button;
     }
 
@@ -1161,6 +1164,15 @@ internal sealed class SmartMenuForm : Form
     private void DropIntoFavourites(TileDragPayload payload, int destinationIndex)
     {
         EnsureFavouriteSlots();
+        // Several tiles are dropped one at a time into consecutive slots, in slot order. A moved
+        // favourite is found again by its list position, as a swap before it may change its slot.
+        if (payload.Commands.Count > 1)
+        {
+            var positions = payload.Commands.Select(command => _layout.Favourites.IndexOf(command)).ToArray();
+            for (var moving = 0; moving < positions.Length; moving++)
+                DropIntoFavourites(payload with { Commands = [payload.Favourite && positions[moving] >= 0 ? _layout.Favourites[positions[moving]] : payload.Commands[moving]] }, destinationIndex + moving);
+            return;
+        }
         destinationIndex = Math.Clamp(destinationIndex, 0, MaximumFavourites - 1);
         // Moving a favourite to an occupied slot swaps the two slots.
         if (payload.Favourite)
@@ -1218,6 +1230,14 @@ internal sealed class SmartMenuForm : Form
             // Returning here skips the capacity check below, so a reorder inside a full page still
             // works.
             _menuIndex = destinationMenuIndex; RememberActiveMenu(); return;
+        }
+        // Several tiles from another page or from favourites are dropped one at a time into
+        // consecutive slots, in slot order.
+        if (payload.Commands.Count > 1)
+        {
+            for (var moving = 0; moving < payload.Commands.Count; moving++)
+                DropIntoMenu(payload with { Commands = [payload.Commands[moving]] }, destinationMenuIndex, destinationIndex + moving);
+            return;
         }
         // A page already holding 30 tiles cannot accept a tile from another page or from
         // favourites.
@@ -1472,7 +1492,11 @@ internal sealed class SmartMenuForm : Form
     {
         GroupNamePopup.CloseCurrent();
         _animationTimer.Stop(); _animating = false; _activeGrid = null; _incomingGrid = null;
+        var removed = _menuViewport.Controls.Cast<Control>().Concat(_menuStack.Controls.Cast<Control>()).Concat(Controls.Cast<Control>()).ToArray();
         _menuViewport.Controls.Clear(); Controls.Clear(); UpdateClientSizeForMode(); BackColor = CanvasKey; Controls.Add(BuildLayout()); UpdateMenuStack(); _layeredWindow?.Update();
+        // The old controls are disposed after the event that asked for the rebuild, whose sender may
+        // be one of them; the viewport and menu stack now sit in the new layout and stay.
+        BeginInvoke(new Action(() => { foreach (var control in removed) control.Dispose(); }));
     }
 
     private void UpdateClientSizeForMode()
@@ -1581,7 +1605,8 @@ internal sealed class SmartMenuForm : Form
             context.Dispose();
             if (IsDisposed) return;
             // The clicked tab becomes the current menu first because rename and remove act on
-            // _menuIndex.
+            // _menuIndex; when nothing is rebuilt, the shown menu stays the current one.
+            var shownIndex = _menuIndex; var shownGrid = _activeGrid;
             _menuIndex = Math.Clamp(menuIndex, 0, _layout.Menus.Count - 1);
             switch (action)
             {
@@ -1597,6 +1622,7 @@ internal sealed class SmartMenuForm : Form
                     _menuIndex = Math.Clamp(_menuIndex, 0, _layout.Menus.Count - 1); PersistNativeLayout(); RebuildEntireLayout();
                     break;
             }
+            if (ReferenceEquals(_activeGrid, shownGrid)) _menuIndex = shownIndex;
             if (!IsDisposed) { _suppressDeactivate = _editMode; Activate(); }
         }));
         context.Show(owner, new Point(0, owner.Height));

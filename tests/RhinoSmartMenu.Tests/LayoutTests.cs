@@ -42,6 +42,18 @@ public class LayoutTests
     }
 
     [Fact]
+    public void MenusWithSwappedNamesKeepTheirOwnTiles()
+    {
+        using var host = new TestHost();
+        var layout = SavedLayout(string.Empty);
+        (layout.Menus[0].Name, layout.Menus[1].Name) = (layout.Menus[1].Name, layout.Menus[0].Name);
+        NativeRuiLayoutProvider.Save(layout);
+
+        var read = NativeRuiLayoutProvider.Read(NativeRuiLayoutProvider.SiblingRuiPath()).Layout;
+        Assert.Equal(layout.Menus.Select(page => (page.Name, page.Commands.Count, page.Commands[0].Label)), read.Menus.Select(page => (page.Name, page.Commands.Count, page.Commands[0].Label)));
+    }
+
+    [Fact]
     public void StoredFileIconsBecomeDataUrisThatStillDraw()
     {
         using var host = new TestHost();

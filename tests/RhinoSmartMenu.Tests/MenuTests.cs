@@ -54,6 +54,44 @@ public class MenuTests
     }
 
     [Fact]
+    public void SelectedTilesDraggedOntoAnotherMenusTabAllMoveThere()
+    {
+        using var host = new TestHost();
+        var menu = OpenMenu();
+        // A rebuild releases the controls it replaced.
+        var edit = Button(menu, "Edit Smart Menu");
+        edit.PerformClick();
+        Application.DoEvents();
+        Assert.True(edit.IsDisposed);
+        // A dismissed context menu of another tab leaves the shown menu current.
+        var create = PlugInTests.AllControls(menu).OfType<ClippedCommandButton>().Single(button => button.Text == "CREATE");
+        Raise(create, "OnMouseUp", new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0));
+        ((ToolStripDropDown)ToolStripManager.FindToolStrip(string.Empty)).Close();
+        Application.DoEvents();
+
+        Drag(create);
+        var saved = NativeRuiLayoutProvider.Read(NativeRuiLayoutProvider.SiblingRuiPath()).Layout;
+        Assert.Equal(["Copy", "Scale"], saved.Menus[0].Commands.Skip(16).Select(command => command.Label));
+        Assert.DoesNotContain(saved.Menus[1].Commands, command => command.Label is "Copy" or "Scale");
+
+        // The moved tiles are now shown in CREATE; dropped on a favourite, both are copied there.
+        Drag(Button(menu, "Line"));
+        saved = NativeRuiLayoutProvider.Read(NativeRuiLayoutProvider.SiblingRuiPath()).Layout;
+        Assert.Equal(["Copy", "Scale"], saved.Favourites.Skip(10).Select(command => command.Label));
+
+        void Drag(Control target)
+        {
+            var selection = (HashSet<SmartCommand>)typeof(SmartMenuForm).GetField("_selectedCommands", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(menu)!;
+            selection.UnionWith([(SmartCommand)Button(menu, "Scale").Tag, (SmartCommand)Button(menu, "Copy").Tag]);
+            Raise(Button(menu, "Copy"), "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
+            var payload = typeof(SmartMenuForm).GetField("_pendingDrag", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(menu)!;
+            var data = new DataObject();
+            data.SetData(payload.GetType(), payload);
+            Raise(target, "OnDragDrop", new DragEventArgs(data, 0, 0, 0, DragDropEffects.All, DragDropEffects.Move));
+        }
+    }
+
+    [Fact]
     public void TheButtonEditorChangesASavedTilesLabelAndMacro()
     {
         using var host = new TestHost();
