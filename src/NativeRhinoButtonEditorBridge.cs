@@ -135,9 +135,8 @@ internal static class NativeRhinoButtonEditorBridge
         var iconId = CreateNativeVector(fileController, command);
         var rui = fileController.GetType().GetProperty("File", Any)?.GetValue(fileController)
             ?? throw new InvalidOperationException("Rhino's live RUI file is unavailable.");
-        var rawMacros = rui.GetType().GetProperty("Macros", Any)?.GetValue(rui)
+        var macros = rui.GetType().GetProperty("Macros", Any)?.GetValue(rui)
             ?? throw new InvalidOperationException("Rhino's native RUI macro library is unavailable.");
-        var macros = rawMacros;
         var macroType = RequiredType(assembly, "Rhino.UI.Internal.RuiIo.RuiMacro");
         // The label fills all four text arguments; the later SetProperty calls repeat it on the
         // controller because the controller's fields are what the editor shows.
@@ -150,9 +149,8 @@ internal static class NativeRhinoButtonEditorBridge
         // collection, so the new button exists both in the saved file and in Rhino's in-memory
         // list.
         collection?.GetType().GetProperty("Item")?.SetValue(collection, rawMacro, [id]);
-        var rawFileMacros = fileController.GetType().GetProperty("Macros", Any)?.GetValue(fileController)
+        var fileMacros = fileController.GetType().GetProperty("Macros", Any)?.GetValue(fileController)
             ?? throw new InvalidOperationException("Rhino's live macro collection is unavailable.");
-        var fileMacros = rawFileMacros;
         // RuiMacroCollection.TryAdd ignores a replacement when an item with the
         // same GUID already exists. DeleteItem is therefore required before
         // TryAdd even when Rhino still renders the old item.
@@ -185,9 +183,8 @@ internal static class NativeRhinoButtonEditorBridge
         var svg = RhinoIconProvider.GetSvg(command.IconResource);
         if (string.IsNullOrWhiteSpace(svg)) return Guid.Empty;
         var assembly = Assembly.Load("Rhino.UI");
-        var rawImages = fileController.GetType().GetProperty("Icons", Any)?.GetValue(fileController)
+        var images = fileController.GetType().GetProperty("Icons", Any)?.GetValue(fileController)
             ?? throw new InvalidOperationException("Rhino's vector-image controller is unavailable.");
-        var images = rawImages;
         var imageType = RequiredType(assembly, "Rhino.UI.Internal.TabPanels.PreviewImageViewModel");
         var rawImage = (imageType.GetConstructor(Any, null, [fileController.GetType()], null)
             ?? throw new MissingMethodException(imageType.FullName, ".ctor(ToolBarFileController)")).Invoke([fileController]);
@@ -245,9 +242,8 @@ internal static class NativeRhinoButtonEditorBridge
     {
         var svg = suppliedSvg ?? RhinoIconProvider.GetSvg(command.IconResource);
         if (string.IsNullOrWhiteSpace(svg)) return;
-        var rawImages = fileController.GetType().GetProperty("Icons", Any)?.GetValue(fileController)
+        var images = fileController.GetType().GetProperty("Icons", Any)?.GetValue(fileController)
             ?? throw new InvalidOperationException("Rhino's vector-image controller is unavailable.");
-        var images = rawImages;
 
         var leftRef = item.GetType().GetProperty("LeftMacro", Any)?.GetValue(item);
         var leftMacro = leftRef?.GetType().GetProperty("Macro", Any)?.GetValue(leftRef);
