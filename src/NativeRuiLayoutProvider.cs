@@ -95,12 +95,11 @@ internal static class NativeRuiLayoutProvider
     {
         // Existing ids are kept so Save overwrites the same macros and items instead of adding
         // duplicates. A right macro id is dropped when there is no right script.
-        var result = command with {
+        return command with {
             NativeLeftMacroId = command.NativeLeftMacroId ?? Guid.NewGuid(),
             NativeRightMacroId = string.IsNullOrWhiteSpace(command.RightMacro) ? null : command.NativeRightMacroId ?? Guid.NewGuid(),
             NativeToolbarItemId = command.NativeToolbarItemId ?? Guid.NewGuid()
         };
-        return result;
     }
 
     public static void Save(SmartMenuLayout layout)
@@ -112,8 +111,8 @@ internal static class NativeRuiLayoutProvider
         var macroHost = document.Descendants().FirstOrDefault(Is("macros")) ??
             throw new InvalidDataException("RUI macro collection is missing.");
         var collections = layout.Menus.Select(page => (page.Name, page.NativeToolbarId, page.Commands))
-            .Append(("FAVOURITES", null as Guid?, layout.Favourites)).ToArray();
-        var validNames = collections.Select(collection => Prefix + collection.Item1)
+            .Append((Name: "FAVOURITES", NativeToolbarId: null as Guid?, Commands: layout.Favourites)).ToArray();
+        var validNames = collections.Select(collection => Prefix + collection.Name)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Prefixed toolbars that no longer match a page or favourites are deleted before matching.
         // Renamed pages therefore lose their old toolbar unless the id still matches.
@@ -126,31 +125,31 @@ internal static class NativeRuiLayoutProvider
             .Remove();
 
         var orderedToolbars = new List<XElement>(collections.Length);
-        var knownIds = collections.Select(collection => collection.Item2).OfType<Guid>().ToHashSet();
+        var knownIds = collections.Select(collection => collection.NativeToolbarId).OfType<Guid>().ToHashSet();
         foreach (var collection in collections)
         {
             // The stored toolbar id wins. The name match also lets toolbars without a known id be
             // reused, so a toolbar of another page is never taken by its old name.
             var toolbars = document.Descendants().Where(Is("tool_bar")).ToArray();
-            var toolbar = toolbars.FirstOrDefault(element => collection.Item2.HasValue && GuidValue(element, "guid") == collection.Item2.Value) ??
+            var toolbar = toolbars.FirstOrDefault(element => collection.NativeToolbarId.HasValue && GuidValue(element, "guid") == collection.NativeToolbarId.Value) ??
                 toolbars.FirstOrDefault(element => !knownIds.Contains(GuidValue(element, "guid")) &&
-                Localized(element, "text", "locale_1033", "").Equals(Prefix + collection.Item1, StringComparison.OrdinalIgnoreCase));
+                Localized(element, "text", "locale_1033", "").Equals(Prefix + collection.Name, StringComparison.OrdinalIgnoreCase));
             if (toolbar is null)
             {
                 var parent = document.Descendants().FirstOrDefault(Is("tool_bars"));
                 // Without a tool_bars element, a new collection is skipped rather than saved.
                 if (parent is null) continue;
-                toolbar = new XElement("tool_bar", new XAttribute("guid", collection.Item2 ?? Guid.NewGuid()),
-                    LocalizedElement("text", Prefix + collection.Item1));
+                toolbar = new XElement("tool_bar", new XAttribute("guid", collection.NativeToolbarId ?? Guid.NewGuid()),
+                    LocalizedElement("text", Prefix + collection.Name));
                 parent.Add(toolbar);
             }
             // A reused toolbar takes the page's current name, which differs after names are swapped.
-            SetLocalized(toolbar, "text", Prefix + collection.Item1);
+            SetLocalized(toolbar, "text", Prefix + collection.Name);
             orderedToolbars.Add(toolbar);
             // Items are rebuilt from the layout on every save. The toolbar element and its guid
             // are kept.
             toolbar.Elements().Where(Is("tool_bar_item")).Remove();
-            foreach (var original in collection.Item3)
+            foreach (var original in collection.Commands)
             {
                 var command = EnsureNativeIdentity(original);
                 EnsureMacro(macroHost, command.NativeLeftMacroId!.Value, command.Label, command.Macro, command.Tooltip);
