@@ -238,7 +238,7 @@ internal sealed class SmartMenuForm : Form
         root.RowStyles.Add(new RowStyle(SizeType.Absolute, CellHeight));
         root.RowStyles.Add(new RowStyle(SizeType.Absolute, CellHeight * (GridRows + 1)));
         root.RowStyles.Add(new RowStyle(SizeType.Absolute, 0));
-        root.RowStyles.Add(new RowStyle(SizeType.Absolute, _editMode ? 0 : 0));
+        root.RowStyles.Add(new RowStyle(SizeType.Absolute, _editMode ? EditToolbarHeight : 0));
         root.Controls.Add(BuildMenuStack(), 0, 0);
         root.Controls.Add(BuildHeader(), 0, 1);
         root.Controls.Add(BuildTopFavourites(), 0, 2);
@@ -820,7 +820,7 @@ internal sealed class SmartMenuForm : Form
         if (!favourite && addRange && _selectionAnchor >= 0)
         {
             var page = _layout.Menus[_menuIndex];
-            var gridSlot = command.GridSlot; var currentSlot = gridSlot ?? -1;
+            var currentSlot = command.GridSlot ?? -1;
             if (currentSlot >= 0)
             {
                 if (!keepSelection) { _selectedCommands.Clear(); _selectedFavourites.Clear(); }
@@ -832,7 +832,7 @@ internal sealed class SmartMenuForm : Form
         }
         else if (favourite && addRange && _favouriteSelectionAnchor >= 0)
         {
-            var gridSlot = command.GridSlot; var currentSlot = gridSlot ?? -1;
+            var currentSlot = command.GridSlot ?? -1;
             if (currentSlot >= 0)
             {
                 if (!keepSelection) { _selectedCommands.Clear(); _selectedFavourites.Clear(); }
@@ -846,8 +846,8 @@ internal sealed class SmartMenuForm : Form
         else selection.Add(command);
         // The anchor moves only on clicks without Shift, so successive Shift-clicks all extend
         // from the same start.
-        if (!favourite && !addRange) { var gridSlot = command.GridSlot; _selectionAnchor = gridSlot ?? -1; }
-        else if (favourite && !addRange) { var gridSlot = command.GridSlot; _favouriteSelectionAnchor = gridSlot ?? -1; }
+        if (!favourite && !addRange) _selectionAnchor = command.GridSlot ?? -1;
+        else if (favourite && !addRange) _favouriteSelectionAnchor = command.GridSlot ?? -1;
         RebuildEntireLayout();
     }
 
@@ -1280,8 +1280,8 @@ internal sealed class SmartMenuForm : Form
             // slot instead of being pushed along.
             if (!payload.Favourite && payload.SourceMenuIndex == destinationMenuIndex && sourceSlot.HasValue)
             {
-                var oldSlot = sourceSlot.Value; var occupantIndex = destination.Commands.IndexOf(occupant);
-                destination.Commands[occupantIndex] = occupant with { GridSlot = oldSlot };
+                var occupantIndex = destination.Commands.IndexOf(occupant);
+                destination.Commands[occupantIndex] = occupant with { GridSlot = sourceSlot.Value };
             }
             else if (!MakeRoomAtSlot(destination, destinationIndex))
             {
@@ -1291,10 +1291,9 @@ internal sealed class SmartMenuForm : Form
                 return;
             }
         }
-        var duplicate = occupant;
         // The dropped tile takes the group of the tile it displaced, so dropping inside a group
         // extends it.
-        command = command with { GroupName = duplicate?.GroupName, GroupColor = duplicate?.GroupColor, GridSlot = destinationIndex };
+        command = command with { GroupName = occupant?.GroupName, GroupColor = occupant?.GroupColor, GridSlot = destinationIndex };
         destination.Commands.Add(command);
         _menuIndex = destinationMenuIndex; RememberActiveMenu();
     }
@@ -1445,8 +1444,8 @@ internal sealed class SmartMenuForm : Form
     {
         using var form = new Form { Text = title, ClientSize = new Size(340, 100), FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent, MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false, TopMost = true };
         var textBox = new TextBox { Text = initial, Location = new Point(12, 12), Width = 316 };
-        var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new Point(172, IconOnlyCellHeight), Width = 75 };
-        var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Location = new Point(253, IconOnlyCellHeight), Width = 75 };
+        var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new Point(172, 54), Width = 75 };
+        var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Location = new Point(253, 54), Width = 75 };
         form.Controls.AddRange(new Control[] { textBox, ok, cancel }); form.AcceptButton = ok; form.CancelButton = cancel;
         _modalDialogOpen = true;
         var result = form.ShowDialog(this);
@@ -1504,7 +1503,7 @@ internal sealed class SmartMenuForm : Form
         // Must match the row and column sizes in BuildLayout, plus 20 for the root padding of 10
         // on each side. Example, icon-only, three menus, not editing: width 64 * 8 + 20 = 532,
         // height 34 * 2 + 32 + 54 + 54 * 6 + 20 = 498.
-        ClientSize = new Size(CellWidth * (8 + (_editMode ? 1 : 0)) + 20, MenuBarHeight * Math.Max(0, _layout.Menus.Count - 1 + (_editMode ? 1 : 0)) + 32 + CellHeight + CellHeight * (GridRows + 1) + (_editMode ? 0 : 0) + 20);
+        ClientSize = new Size(CellWidth * (8 + (_editMode ? 1 : 0)) + 20, MenuBarHeight * Math.Max(0, _layout.Menus.Count - 1 + (_editMode ? 1 : 0)) + 32 + CellHeight + CellHeight * (GridRows + 1) + (_editMode ? EditToolbarHeight : 0) + 20);
     }
 
     private void EditTile(SmartCommand command, bool favourite)
@@ -1515,8 +1514,8 @@ internal sealed class SmartMenuForm : Form
         // The form is hidden while the editor runs and shown again before any message box.
         Hide();
         var caption = "Smart Menu - " + (favourite ? "FAVOURITES" : _layout.Menus[_menuIndex].Name);
-        var native = favourite ? null : _layout.Menus[_menuIndex].NativeToolbarId;
-        var success = NativeRhinoButtonEditorBridge.TryEdit(caption, native, command, out var edited, out var diagnostics);
+        var toolbarId = favourite ? null : _layout.Menus[_menuIndex].NativeToolbarId;
+        var success = NativeRhinoButtonEditorBridge.TryEdit(caption, toolbarId, command, out var edited, out var diagnostics);
         Show();
         TopMost = true;
         _modalDialogOpen = false;
