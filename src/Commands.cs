@@ -62,14 +62,14 @@ namespace RhinoSmartMenu
                 for (int i = 0; i < page.Commands.Count; i++)
                 {
                     if (page.Commands[i].NativeToolbarItemId is Guid itemId
-                        && stored.TryGetValue(itemId, out StoredGroup? stored_group))
+                        && stored.TryGetValue(itemId, out StoredGroup? storedGroup))
                     {
                         // Commands are replaced with copies rather than changed in place, which is
                         // why the loop indexes the list.
                         page.Commands[i] = page.Commands[i] with
                         {
-                            GroupName = stored_group.Name,
-                            GroupColor = Color.FromArgb(stored_group.Argb),
+                            GroupName = storedGroup.Name,
+                            GroupColor = Color.FromArgb(storedGroup.Argb),
                         };
                     }
                 }

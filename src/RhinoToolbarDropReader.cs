@@ -195,13 +195,13 @@ internal static class RhinoToolbarDropReader
             // As a final safeguard against a nearby caption, accept an exact
             // command-name match for the complete text payload only.
             string normalized = Normalize(line);
-            string? match2 = Rhino.Commands.Command.GetCommandNames(true, true)
+            string? exactName = Rhino.Commands.Command.GetCommandNames(true, true)
                 .FirstOrDefault(name => Normalize(name)
                     .Equals(normalized, StringComparison.OrdinalIgnoreCase));
-            if (match2 is not null)
+            if (exactName is not null)
             {
-                label = match2;
-                macro = "_" + match2;
+                label = exactName;
+                macro = "_" + exactName;
                 return true;
             }
         }
